@@ -23,25 +23,16 @@ public sealed class FieldEditorRow(string key, string label)
 
 public sealed record FieldChoice(string Key, string Label);
 
-public sealed class ExportRow
-{
-    public string Mitarbeiter { get; set; } = string.Empty;
-    public string Einsatzfeld { get; set; } = string.Empty;
-    public string Arbeitsplatz { get; set; } = string.Empty;
-    public string Mo { get; set; } = string.Empty;
-    public string Aufgabe1 { get; set; } = string.Empty;
-    public string Aufgabe2 { get; set; } = string.Empty;
-    public string Anmerkung { get; set; } = string.Empty;
-    public string LetzteAenderung { get; set; } = string.Empty;
-}
-
 public sealed class OverviewDay
 {
     public DateOnly Date { get; set; }
     public List<OverviewEntry> Entries { get; set; } = [];
 }
 
-public sealed class OverviewEntry
+/// <summary>
+/// One plan entry as the overview card shows it; ExportRow adds the time of the last change.
+/// </summary>
+public class OverviewEntry
 {
     public string Mitarbeiter { get; set; } = string.Empty;
     public string Einsatzfeld { get; set; } = string.Empty;
@@ -50,6 +41,11 @@ public sealed class OverviewEntry
     public string Aufgabe1 { get; set; } = string.Empty;
     public string Aufgabe2 { get; set; } = string.Empty;
     public string Anmerkung { get; set; } = string.Empty;
+}
+
+public sealed class ExportRow : OverviewEntry
+{
+    public string LetzteAenderung { get; set; } = string.Empty;
 }
 
 public sealed class UsageSummary
