@@ -1292,10 +1292,10 @@ public sealed class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Uses the same window as LoadAttendance: today plus 27 days. Every stored presence of the
-    /// listed employees in that window is deleted, then a record is written for each visible cell
-    /// that differs from the default or has status or note text. With the default set to present,
-    /// an absent cell without text is stored and a present cell without text is not. LoadDay then
-    /// refreshes presence on the planning page.
+    /// listed employees on the visible days of that window is deleted, so hidden weekends keep
+    /// theirs, then a record is written for each visible cell that differs from the default or has
+    /// status or note text. With the default set to present, an absent cell without text is stored
+    /// and a present cell without text is not. LoadDay then refreshes presence on the planning page.
     /// </summary>
     private void SaveAttendance()
     {
@@ -1303,7 +1303,8 @@ public sealed class MainWindowViewModel : ObservableObject
         var end = start.AddDays(27);
         var employeeIds = AttendanceRows.Select(r => r.EmployeeId).ToHashSet();
 
-        _data.Presences.RemoveAll(p => employeeIds.Contains(p.EmployeeId) && p.Date >= start && p.Date <= end);
+        _data.Presences.RemoveAll(p => employeeIds.Contains(p.EmployeeId) && p.Date >= start && p.Date <= end
+                                       && (ShowWeekends || p.Date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)));
 
         foreach (var row in AttendanceRows)
         {

@@ -77,6 +77,20 @@ public sealed class PagesTests : TestData
     }
 
     [Fact]
+    public void SavingAttendanceWithWeekendsHiddenKeepsTheWeekendEntries()
+    {
+        var viewModel = new MainWindowViewModel();
+        viewModel.AttendanceRows[0].Days.First(d => d.Date.DayOfWeek == DayOfWeek.Saturday).IsPresent = false;
+        viewModel.SaveAttendanceCommand.Execute(null);
+
+        viewModel.ShowWeekends = false;
+        viewModel.SaveAttendanceCommand.Execute(null);
+        viewModel.ShowWeekends = true;
+
+        Assert.False(viewModel.AttendanceRows[0].Days.First(d => d.Date.DayOfWeek == DayOfWeek.Saturday).IsPresent);
+    }
+
+    [Fact]
     public void DayPlanFollowsTheTickedEmployeesAndIsSavedAndReloaded()
     {
         var viewModel = new MainWindowViewModel { SelectedDate = Wednesday };
