@@ -1291,20 +1291,17 @@ public sealed class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Uses the same window as LoadAttendance: today plus 27 days. Every stored presence of the
-    /// listed employees on the visible days of that window is deleted, so hidden weekends keep
-    /// theirs, then a record is written for each visible cell that differs from the default or has
-    /// status or note text. With the default set to present, an absent cell without text is stored
-    /// and a present cell without text is not. LoadDay then refreshes presence on the planning page.
+    /// Works on the cells that LoadAttendance built: the stored presence of each shown cell is
+    /// deleted, so hidden weekends keep theirs, then a record is written for each cell that differs
+    /// from the default or has status or note text. With the default set to present, an absent cell
+    /// without text is stored and a present cell without text is not. LoadDay then refreshes
+    /// presence on the planning page.
     /// </summary>
     private void SaveAttendance()
     {
-        var start = DateOnly.FromDateTime(DateTime.Today);
-        var end = start.AddDays(27);
-        var employeeIds = AttendanceRows.Select(r => r.EmployeeId).ToHashSet();
+        var shownDays = AttendanceRows.SelectMany(r => r.Days.Select(d => (r.EmployeeId, d.Date))).ToHashSet();
 
-        _data.Presences.RemoveAll(p => employeeIds.Contains(p.EmployeeId) && p.Date >= start && p.Date <= end
-                                       && (ShowWeekends || p.Date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)));
+        _data.Presences.RemoveAll(p => shownDays.Contains((p.EmployeeId, p.Date)));
 
         foreach (var row in AttendanceRows)
         {
