@@ -39,7 +39,7 @@ public sealed class MainWindowViewModel : ObservableObject
     /// Starting key for the option editor; LoadFieldChoices moves it to the first defined field
     /// when this key no longer exists.
     /// </summary>
-    private string _selectedOptionField = "einsatzfeld";
+    private string _selectedOptionField = PlanningFieldDefinitions.Einsatzfeld;
     private Employee? _selectedEmployee;
     private EmployeeEditorViewModel _employeeEditor = new();
     /// <summary>
@@ -445,10 +445,10 @@ public sealed class MainWindowViewModel : ObservableObject
     {
         LoadFieldChoices();
 
-        FillOptions(EinsatzfeldOptions, "einsatzfeld");
-        FillOptions(ArbeitsplatzOptions, "arbeitsplatz");
-        FillOptions(Aufgabe1Options, "aufgabe1");
-        FillOptions(Aufgabe2Options, "aufgabe2");
+        FillOptions(EinsatzfeldOptions, PlanningFieldDefinitions.Einsatzfeld);
+        FillOptions(ArbeitsplatzOptions, PlanningFieldDefinitions.Arbeitsplatz);
+        FillOptions(Aufgabe1Options, PlanningFieldDefinitions.Aufgabe1);
+        FillOptions(Aufgabe2Options, PlanningFieldDefinitions.Aufgabe2);
         LoadOptionEditor();
     }
 
@@ -1494,9 +1494,9 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     private static bool IsBuiltInPlanningField(string key)
     {
-        return key.Equals("einsatzfeld", StringComparison.OrdinalIgnoreCase)
-            || key.Equals("arbeitsplatz", StringComparison.OrdinalIgnoreCase)
-            || key.Equals("aufgabe1", StringComparison.OrdinalIgnoreCase)
-            || key.Equals("aufgabe2", StringComparison.OrdinalIgnoreCase);
+        return key.Equals(PlanningFieldDefinitions.Einsatzfeld, StringComparison.OrdinalIgnoreCase)
+            || key.Equals(PlanningFieldDefinitions.Arbeitsplatz, StringComparison.OrdinalIgnoreCase)
+            || key.Equals(PlanningFieldDefinitions.Aufgabe1, StringComparison.OrdinalIgnoreCase)
+            || key.Equals(PlanningFieldDefinitions.Aufgabe2, StringComparison.OrdinalIgnoreCase);
     }
 }
